@@ -47,8 +47,8 @@ namespace Jaldedor
         {
             get {
                 // The folder must already exist, because File.AppendAllText creates the file but
-                // not its directory.
-                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)+"\\Jaldedor\\Xcalscan";
+                // not its directory; DBService.Init creates it.
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jaldedor", "Xcalscan");
             }
         }
         /// <summary>

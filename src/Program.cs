@@ -42,19 +42,19 @@ namespace Jaldedor
             Log.Logger.Information("DBService init done");
             String langDB = DBService.Get(DBService.LANG_KEY);
             if(!String.IsNullOrWhiteSpace(langDB)){ 
-                // Any stored number other than EnUs selects ZhCn, and a non-numeric value makes
+                // Any stored number other than English selects Chinese, and a non-numeric value makes
                 // int.Parse throw at startup.
-                TranslationEngine.Instance.SetLanguage(int.Parse(langDB) == (int)Translation.Language.EnUs? Translation.Language.EnUs : Translation.Language.ZhCn);
+                TranslationEngine.Instance.SetLanguage(int.Parse(langDB) == (int)Translation.Language.English? Translation.Language.English : Translation.Language.Chinese);
             } 
             else {
-                // With no saved language, EnUs is stored and the engine's current language is left
+                // With no saved language, English is stored and the engine's current language is left
                 // unchanged.
-                DBService.Set(DBService.LANG_KEY, ((int)Translation.Language.EnUs).ToString());
+                DBService.Set(DBService.LANG_KEY, ((int)Translation.Language.English).ToString());
             }
 
             // Replaces the MainFont resource from App.xaml so the font matches the active
             // language.
-            if(TranslationEngine.Instance.CurrentLanguage == Language.EnUs) {
+            if(TranslationEngine.Instance.CurrentLanguage == Language.English) {
                 Avalonia.Application.Current.Resources["MainFont"] = new Avalonia.Media.FontFamily("resm:Jaldedor.Assets.Fonts.Barlow-*.ttf?assembly=Jaldedor#Barlow");
             }
             else {

@@ -22,7 +22,7 @@ namespace Jaldedor.CustomControls
     /// Items presenter used by the Carousel template; it only carries SelectedIndex and adds no
     /// item layout of its own.
     /// </summary>
-    public class SimpleSelectingItemsPresenter : ItemsPresenterBase
+    public class SimpleSelectingItemsPresenter : ItemsPresenter
     {
         /// <summary>
         /// Reuses the SelectedIndex property of SelectingItemsControl, so the Carousel template's

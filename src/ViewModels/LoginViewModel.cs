@@ -181,9 +181,9 @@ namespace Jaldedor.ViewModels
                 return ReactiveUI.ReactiveCommand.Create(() =>
                 {
                     // The font is switched together with the language so that Chinese glyphs
-                    // render; any language other than ENG gets the Chinese font.
+                    // render; any language other than English gets the Chinese font.
                     TranslationEngine.Instance.SwithcLanguage();
-                    if (TranslationEngine.Instance.CurrentLanguage == TranslationEngine.Language.ENG)
+                    if (TranslationEngine.Instance.CurrentLanguage == Language.English)
                     {
                         Application.Current.Resources["MainFont"] = new FontFamily("resm:Jaldedor.Assets.Fonts.Barlow-*.ttf?assembly=Jaldedor#Barlow");
                     }
