@@ -13,10 +13,13 @@ namespace Jaldedor.Tests
 {
     public class MainScreenTests
     {
-        private static MainScreenViewModel Start(out MainWindowViewModel window)
+        internal static MainScreenViewModel Start(out MainWindowViewModel window)
         {
             window = new MainWindowViewModel();
             Assert.Equal(3u, window.CurrentStep);
+            // A fresh main screen, as the login makes it.
+            window.ClearMainScreenModel();
+            MainScreenViewModel.Current.LoadData();
             return (MainScreenViewModel)window.MainScreenViewModel;
         }
 
