@@ -56,7 +56,8 @@ namespace Jaldedor.Tests
             var form = Form("Upload Me", out var main, out _);
             form.IsUploadToServer = true;
             Run(form.Submit);
-            Until(() => form.ProjName == "" && !main.IsLoadingPopupVisible);
+            Until(() => form.ProjName == "" && !main.IsLoadingPopupVisible || main.IsErrorPopupVisible);
+            Assert.Equal("", main.ErrorPopupText);
             Assert.False(main.IsErrorPopupVisible);
             Assert.Equal(0u, main.CurrentStep);
 

@@ -144,6 +144,13 @@ namespace Jaldedor.Tests
             Assert.Equal(ServerPort, DBService.Get(DBService.PORT_KEY));
             Run(login.CancelServerSettingsPopup);
             Assert.False(login.IsShowingServerSettings);
+
+            DBService.Set(DBService.PORT_KEY, "1");
+            Run(login.GoToServerSettingsCommand);
+            login.ServerSettings_Port = ServerPort;
+            Run(login.ServerSettingsNextCommand);
+            Until(() => !login.IsShowingServerSettings);
+            Assert.Equal(ServerPort, DBService.Get(DBService.PORT_KEY));
         }
     }
 }

@@ -94,11 +94,19 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
 
         #endregion
 
+        private int _LoadCount;
+
         internal async void LoadData()
         {
+            int load = ++_LoadCount;
             try
             {
-                Tasks = await XcalscanClient.GetTasks(DBService.Get(DBService.IP_KEY), DBService.Get(DBService.PORT_KEY), DBService.Get(DBService.TOKEN_KEY), SortString);
+                var tasks = await XcalscanClient.GetTasks(DBService.Get(DBService.IP_KEY), DBService.Get(DBService.PORT_KEY), DBService.Get(DBService.TOKEN_KEY), SortString);
+                // Loads overlap; an older answer that comes after a newer one is dropped.
+                if (load == _LoadCount)
+                {
+                    Tasks = tasks;
+                }
             }
             catch (AppException e)
             {
