@@ -48,7 +48,7 @@ namespace Jaldedor
             get {
                 // The folder must already exist, because File.AppendAllText creates the file but
                 // not its directory; DBService.Init creates it.
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jaldedor", "Xcalscan");
+                return Services.DBService.DataDirPath;
             }
         }
         /// <summary>

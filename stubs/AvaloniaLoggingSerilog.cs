@@ -36,7 +36,7 @@ namespace Avalonia.Logging.Serilog
 
             public void Log(LogEventLevel level, string area, object source, string messageTemplate, params object[] propertyValues)
             {
-                _output.ForContext("Area", area).Write((global::Serilog.Events.LogEventLevel)level, "[" + area + "] " + messageTemplate, propertyValues);
+                _output.Write((global::Serilog.Events.LogEventLevel)level, "[" + area + "] " + messageTemplate, propertyValues);
             }
         }
     }
