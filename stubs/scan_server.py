@@ -54,6 +54,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(data)))
+        # the connection ends with each answer; said outright so that clients do not reuse it
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
