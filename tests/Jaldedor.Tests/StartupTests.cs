@@ -17,6 +17,7 @@ namespace Jaldedor.Tests
             var licence = (LicenseAgreementViewModel)window.LicenseAgreementViewModel;
             Assert.Equal(0u, window.CurrentStep);
             Assert.Contains("license agreement", licence.LicenseAgreementHtml);
+            Assert.DoesNotContain("<", licence.LicenseAgreementHtml);
 
             var agree = licence.IAgreeCommand;
             Assert.False(CanRun(agree));
