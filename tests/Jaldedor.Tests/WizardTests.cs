@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Jaldedor.Services;
 using Jaldedor.Translation;
@@ -40,6 +43,25 @@ namespace Jaldedor.Tests
             Until(() => window.CurrentStep == 2);
             Until(() => DBService.Get(DBService.IP_KEY) == "127.0.0.1");
             Assert.Equal(ServerPort, DBService.Get(DBService.PORT_KEY));
+        }
+
+        [AvaloniaFact]
+        public void Address_error_tip_shows_the_setters_message()
+        {
+            FreshStore();
+            DBService.Set(DBService.LICENSE_KEY, "true");
+            var window = new Views.MainWindow { DataContext = new MainWindowViewModel() };
+            window.Show();
+            Settle();
+            var ip = window.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark == "127.0.0.1");
+            ip.Text = "1.2";
+            Settle();
+            var mark = ip.GetVisualDescendants().OfType<Canvas>().First(c => ToolTip.GetTip(c) != null);
+            ToolTip.SetIsOpen(mark, true);
+            Settle();
+            var tip = ((Control)ToolTip.GetTip(mark)).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+            Assert.Equal(new[] { "IP Address should look like this - 127.0.0.1" }, tip);
+            window.Close();
         }
 
         [AvaloniaFact]
