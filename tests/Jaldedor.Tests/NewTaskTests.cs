@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Newtonsoft.Json.Linq;
 using Jaldedor.Services;
 using Jaldedor.Translation;
@@ -72,9 +74,31 @@ namespace Jaldedor.Tests
             Assert.Equal("volume_upload", (string)info["sourceType"]);
             Assert.True(File.Exists(Path.Combine(ServerData, "files", (string)info["sourceCodeFileId"], "source_code.zip")));
 
+            // In the window's drop-down a recent config fills the box; Reset drops the choice, so
+            // choosing the same entry fills the box again.
             Until(() => form.RecentConfigsList.ContainsKey("Upload Me"));
-            form.SelectedRecentConfig = form.RecentConfigsList.First(c => c.Key == "Upload Me");
+            Run(main.CreateNewProjectCommand);
+            var window = new Views.MainWindow { DataContext = MainWindowViewModel.Current };
+            window.Show();
+            Settle();
+            var recent = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.DataContext == form);
+            var used = form.RecentConfigsList.First(c => c.Key == "Upload Me");
+            recent.IsDropDownOpen = true;
+            recent.SelectedItem = used;
+            recent.IsDropDownOpen = false;
+            Assert.False(form.IsRecentConfigsPlaceholderVisible);
             Assert.Equal("{\"language\": \"c\"}", form.Config);
+
+            var list = form.RecentConfigsList;
+            Run(form.Reset);
+            Until(() => form.RecentConfigsList != list);
+            Settle();
+            Assert.Null(recent.SelectedItem);
+            Assert.Equal("", form.Config);
+            Assert.True(form.IsRecentConfigsPlaceholderVisible);
+            recent.SelectedItem = used;
+            Assert.Equal("{\"language\": \"c\"}", form.Config);
+            window.Close();
         }
 
         [AvaloniaFact]

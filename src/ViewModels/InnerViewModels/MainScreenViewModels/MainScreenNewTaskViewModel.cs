@@ -450,6 +450,8 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
             ProjID = string.Empty;
             CodePath = string.Empty;
             IsUploadToServer = false;
+            SelectedRecentConfig = default;
+            IsRecentConfigsPlaceholderVisible = true;
             Config = string.Empty;
             RecentConfigsList = await XcalscanClient.GetRecentConfigs(DBService.Get(DBService.IP_KEY), DBService.Get(DBService.PORT_KEY), DBService.Get(DBService.TOKEN_KEY), "zh-CN");
 
