@@ -43,12 +43,14 @@ namespace Jaldedor
             _formatProvider = formatProvider;
         }
 
+        static readonly object _Lock = new object();
+
         static string LogDirPath
         {
             get {
-                // The folder must already exist, because File.AppendAllText creates the file but
-                // not its directory; DBService.Init creates it.
-                return Services.DBService.DataDirPath;
+                // Created when missing, because File.AppendAllText creates the file but not its
+                // directory, and the first events are logged before DBService.Init.
+                return Directory.CreateDirectory(Services.DBService.DataDirPath).FullName;
             }
         }
         /// <summary>
@@ -62,8 +64,11 @@ namespace Jaldedor
             // Add timestamp and exception to message.
             var finalMessage =  DateTimeOffset.Now.ToString() + " " + 
                                 renderedMessage +  logEvent.Exception?.ToString();
-            // Write to file
-            File.AppendAllText(Path.Combine(LogDirPath, "log.txt"), finalMessage + Environment.NewLine);
+            // Write to file, one event at a time, as the setup task logs beside the UI thread
+            lock (_Lock)
+            {
+                File.AppendAllText(Path.Combine(LogDirPath, "log.txt"), finalMessage + Environment.NewLine);
+            }
         }
     }
 

@@ -26,7 +26,7 @@ namespace Jaldedor.Services
         /// ApplicationData/Jaldedor/Xcalscan: the log, the settings and the agent live here.
         /// </summary>
         public static string DataDirPath =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jaldedor", "Xcalscan");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Jaldedor", "Xcalscan");
 
         private static string StorePath => Path.Combine(DataDirPath, "settings.json");
 

@@ -1,7 +1,10 @@
+using System;
+using System.IO;
 using Avalonia.Headless.XUnit;
 using Jaldedor.Services;
 using Jaldedor.Translation;
 using Jaldedor.ViewModels;
+using Serilog;
 using Xunit;
 using static Jaldedor.Tests.TestEnv;
 
@@ -34,6 +37,15 @@ namespace Jaldedor.Tests
             Assert.Equal(1u, new MainWindowViewModel().CurrentStep);
             DBService.Set(DBService.PORT_KEY, ServerPort);
             Assert.Equal(2u, new MainWindowViewModel().CurrentStep);
+        }
+
+        [AvaloniaFact]
+        public void First_events_are_logged_before_any_folder_exists()
+        {
+            string config = Path.Combine(Directory.CreateTempSubdirectory("jaldedor-").FullName, "config");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            Log.Logger.Information("Start of app");
+            Assert.Contains("Start of app", File.ReadAllText(Path.Combine(config, "Jaldedor", "Xcalscan", "log.txt")));
         }
 
         [AvaloniaFact]
