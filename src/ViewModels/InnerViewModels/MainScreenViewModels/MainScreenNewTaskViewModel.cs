@@ -264,7 +264,14 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
 
                 // Not awaited; the upload step that follows reads files from the agent work
                 // directory.
-                Xcalagent.RunAgent(arg);
+                try
+                {
+                    Xcalagent.RunAgent(arg);
+                }
+                finally
+                {
+                    File.Delete(tmpp);
+                }
 
                 MainScreenViewModel.Current.LoadingPopupText = TranslationEngine.Instance["UploadingResult"];
 
