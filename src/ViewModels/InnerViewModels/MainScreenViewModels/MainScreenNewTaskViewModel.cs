@@ -57,13 +57,13 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
             }
             else
             {
-                var dialog1 = new OpenFileDialog();
-                var res1 = await dialog1.ShowAsync(MainWindow.Current);
+                var dialog = new OpenFileDialog();
+                var res = await dialog.ShowAsync(MainWindow.Current);
                 // Only a single selected file is accepted; cancelling or choosing several leaves
                 // the path unchanged.
-                if (res1 != null && res1.Length == 1)
+                if (res != null && res.Length == 1)
                 {
-                    BuildFilePath = res1[0];
+                    BuildFilePath = res[0];
                 }
             }
         }
@@ -116,8 +116,8 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
         private string _CodePath;
         public string CodePath { get => _CodePath; set => this.RaiseAndSetIfChanged(ref _CodePath, value); }
 
-        private bool _IsUploadToServerh;
-        public bool IsUploadToServer { get => _IsUploadToServerh; set => this.RaiseAndSetIfChanged(ref _IsUploadToServerh, value); }
+        private bool _IsUploadToServer;
+        public bool IsUploadToServer { get => _IsUploadToServer; set => this.RaiseAndSetIfChanged(ref _IsUploadToServer, value); }
 
         private bool _IsRecentConfigsOpen;
         public bool IsRecentConfigsOpen
@@ -241,14 +241,14 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
 
                 // The agent reads its project config from a temp file given with -pc.
                 string config = ConstructConfig(configDict);
-                string tmpp = Path.GetTempFileName();
-                using (StreamWriter outputFile = File.CreateText(tmpp))
+                string tmpConfigPath = Path.GetTempFileName();
+                using (StreamWriter outputFile = File.CreateText(tmpConfigPath))
                 {
                     outputFile.WriteLine(config);
                 }
                 // Paths are quoted and escaped; ProjID needs no quoting because it holds only a-z
                 // and 0-9.
-                string arg = $" -pc \"{EscapeArgument(tmpp)}\" -pid {ProjID} --project-path \"{EscapeArgument(CodePath)}\" --build-path \"{EscapeArgument(BuildFilePath)}\"";
+                string arg = $" -pc \"{EscapeArgument(tmpConfigPath)}\" -pid {ProjID} --project-path \"{EscapeArgument(CodePath)}\" --build-path \"{EscapeArgument(BuildFilePath)}\"";
                 if (IsUploadToServer)
                 {
                     // Upload mode uses --all, which is expected to produce source_code.zip for
@@ -270,7 +270,7 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
                 }
                 finally
                 {
-                    File.Delete(tmpp);
+                    File.Delete(tmpConfigPath);
                 }
 
                 MainScreenViewModel.Current.LoadingPopupText = TranslationEngine.Instance["UploadingResult"];
@@ -339,7 +339,7 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
         /// Rewrites fileinfo.json so it points at the uploaded source zip. The matches are exact
         /// text, including spacing and the trailing comma.
         /// </summary>
-        private void MoodifyFileInfo(string path, string id)
+        private void ModifyFileInfo(string path, string id)
         {
 
             string filedata = File.ReadAllText(path);
@@ -404,7 +404,7 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
                     500, AppException.ErrorCodeInternalError, "E_GUI_UPLOAD_FILE_FAILED", msg, msg);
                 }
                 files.Add("source_code.zip", id);
-                MoodifyFileInfo(Path.Combine(workDir, "fileinfo.json"), id);
+                ModifyFileInfo(Path.Combine(workDir, "fileinfo.json"), id);
 
             }
 
