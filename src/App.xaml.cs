@@ -72,7 +72,7 @@ namespace Jaldedor
         }
     }
 
-    public static class FileSinkExtesion
+    public static class FileSinkExtension
     {
         public static LoggerConfiguration FileSink(this Serilog.Configuration.LoggerSinkConfiguration loggerConfiguration, IFormatProvider? formatProvider = null)
         {

@@ -25,7 +25,7 @@ namespace Jaldedor.Translation
         /// <summary>
         /// Toggles between English and Chinese.
         /// </summary>
-        public void SwithcLanguage()
+        public void SwitchLanguage()
         {
             SetLanguage(CurrentLanguage == Language.English ? Language.Chinese : Language.English);
         }

@@ -174,7 +174,7 @@ namespace Jaldedor.ViewModels
             }
         }
 
-        public ReactiveUI.IReactiveCommand SwithLangCommand
+        public ReactiveUI.IReactiveCommand SwitchLangCommand
         {
             get
             {
@@ -182,7 +182,7 @@ namespace Jaldedor.ViewModels
                 {
                     // The font is switched together with the language so that Chinese glyphs
                     // render; any language other than English gets the Chinese font.
-                    TranslationEngine.Instance.SwithcLanguage();
+                    TranslationEngine.Instance.SwitchLanguage();
                     if (TranslationEngine.Instance.CurrentLanguage == Language.English)
                     {
                         Application.Current.Resources["MainFont"] = new FontFamily("resm:Jaldedor.Assets.Fonts.Barlow-*.ttf?assembly=Jaldedor#Barlow");
@@ -199,7 +199,7 @@ namespace Jaldedor.ViewModels
             }
         }
 
-        public ReactiveUI.IReactiveCommand CloseErorCommand
+        public ReactiveUI.IReactiveCommand CloseErrorCommand
         {
             get
             {
@@ -293,7 +293,7 @@ namespace Jaldedor.ViewModels
             {
                 if (IPAddress.TryParse(value, out var _tmp_IP))
                 {
-                    if (value.Count(@var => @var == '.') == 3)
+                    if (value.Count(c => c == '.') == 3)
                     {
                         _ServerSettings_IP = _tmp_IP;
                         this.RaisePropertyChanged(nameof(ServerSettings_IP));

@@ -25,7 +25,7 @@ namespace Jaldedor.ViewModels
             {
                 if (IPAddress.TryParse(value, out var _tmp_IP))
                 {
-                    if (value.Count(@var => @var == '.') == 3)
+                    if (value.Count(c => c == '.') == 3)
                     {
                         _ServerSettings_IP = _tmp_IP;
                         this.RaisePropertyChanged(nameof(ServerSettings_IP));

@@ -66,10 +66,10 @@ namespace Jaldedor.Tests
             engine.SetLanguage(Language.English);
             Assert.Equal("Loading...", engine["Loading"]);
             Assert.Equal("NoSuchKey", engine["NoSuchKey"]);
-            engine.SwithcLanguage();
+            engine.SwitchLanguage();
             Assert.Equal(Language.Chinese, engine.CurrentLanguage);
             Assert.Equal("加载中...", engine["Loading"]);
-            engine.SwithcLanguage();
+            engine.SwitchLanguage();
             Assert.Equal(Language.English, engine.CurrentLanguage);
         }
     }

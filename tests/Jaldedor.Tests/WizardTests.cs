@@ -85,7 +85,7 @@ namespace Jaldedor.Tests
             Until(() => login.IsShowingError);
             Assert.Equal(TranslationEngine.Instance["E_GUI_LOGIN_FAILED"], login.ErrorText);
             Assert.Equal("wrong", login.Login_Password);
-            Run(login.CloseErorCommand);
+            Run(login.CloseErrorCommand);
             Assert.False(login.IsShowingError);
 
             login.IsRememberMe = false;
@@ -139,12 +139,12 @@ namespace Jaldedor.Tests
             var login = (LoginViewModel)new MainWindowViewModel().LoginViewModel;
             var font = Application.Current.Resources["MainFont"];
 
-            Run(login.SwithLangCommand);
+            Run(login.SwitchLangCommand);
             Assert.Equal(Language.Chinese, TranslationEngine.Instance.CurrentLanguage);
             Assert.Equal("1", DBService.Get(DBService.LANG_KEY));
             Assert.NotEqual(font, Application.Current.Resources["MainFont"]);
 
-            Run(login.SwithLangCommand);
+            Run(login.SwitchLangCommand);
             Assert.Equal(Language.English, TranslationEngine.Instance.CurrentLanguage);
             Assert.Equal("0", DBService.Get(DBService.LANG_KEY));
         }

@@ -24,7 +24,7 @@ namespace Jaldedor.ViewModels.InnerViewModels.MainScreenViewModels
                 // value and throws so the binding shows a validation error.
                 if (!string.IsNullOrWhiteSpace(value) && IPAddress.TryParse(value, out IPAddress address))
                 {
-                    if (value.Count((var) => var == '.') == 3)
+                    if (value.Count(c => c == '.') == 3)
                     {
                         _ServerSettings_IP = address;
                         this.RaisePropertyChanged();
