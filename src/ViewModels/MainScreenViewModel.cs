@@ -306,7 +306,7 @@ namespace Jaldedor.ViewModels
 
         #endregion
 
-        #region AuthorizationPlatformInterposition
+        #region ErrorPopup
         /// <summary>
         /// This is static so it can be called without an instance, but it needs Current to be set
         /// first.
